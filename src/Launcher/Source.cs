@@ -33,7 +33,7 @@ namespace Lunar.Launcher {
             HttpClient c = new HttpClient(new HttpClientHandler {
                 AutomaticDecompression = DecompressionMethods.None, UseCookies = false
             });
-            // Caps every request at 60 s as well, so a seconds argument above 60 gains nothing.
+            // Caps every request at 60 s as well, so a timeout argument above 60 gains nothing.
             c.Timeout = TimeSpan.FromSeconds(60);
             c.DefaultRequestHeaders.UserAgent.ParseAdd("LunarProtocolLauncher/1.0");
             return c;
@@ -42,7 +42,7 @@ namespace Lunar.Launcher {
         public override string ToString() { return _root; }
 
         public async Task<byte[]> Get(string relative, bool fresh, CancellationToken ct,
-            int attempts = 5, int seconds = 60) {
+            int attempts = 5, int timeout = 60) {
             // Local reads are tried once. "windows/".TrimEnd('/') is "windows", and '/' in
             // relative becomes the local separator.
             if (_local) return File.ReadAllBytes(Path.Combine(_root, "windows/".TrimEnd('/'), relative.Replace('/', Path.DirectorySeparatorChar)));
@@ -54,7 +54,7 @@ namespace Lunar.Launcher {
                     using (HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Get, url)) {
                         // The per-attempt limit is linked to the caller's token. Either one
                         // cancels the request.
-                        limit.CancelAfter(TimeSpan.FromSeconds(seconds));
+                        limit.CancelAfter(TimeSpan.FromSeconds(timeout));
                         if (fresh) req.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
                         using (HttpResponseMessage resp = await Http.SendAsync(req, HttpCompletionOption.ResponseContentRead, limit.Token).ConfigureAwait(false)) {
                             // A 404 is final: the filter below never retries
