@@ -169,7 +169,7 @@ namespace Lunar.Launcher.Tests
     // The built launcher under Mono, on the display the tests run in, and xdotool for a person's clicks.
     internal static class Exe
     {
-        public static readonly string Here = Path.GetDirectoryName(typeof(Updater).Assembly.Location);
+        public static readonly string Here = AppDomain.CurrentDomain.BaseDirectory;
         public static readonly string Launcher = Path.Combine(Here, "LunarProtocol.exe");
         public static readonly string Stubs = Path.GetFullPath(Path.Combine(Here, "../../../../../stubs"));
 

@@ -37,6 +37,9 @@ namespace Lunar.Launcher.Tests
             Dictionary<string, byte[]> files = Files(Layout.GameName, "the game, over several chunks", "data.pak", "moon");
             Latest latest = Release.Write(Rel, "1.0.0", files);
             Install i = At();
+            Directory.CreateDirectory(Dir);
+            Assert.False((bool)i.Step("InstallLauncher", latest, Exe.Launcher, true, null, CancellationToken.None));
+            Assert.Equal(File.ReadAllBytes(Exe.Launcher), File.ReadAllBytes(i.Layout.Launcher));
             i.Update(latest);
 
             foreach (KeyValuePair<string, byte[]> f in files)
