@@ -23,7 +23,7 @@ namespace Lunar.Launcher.Tests
 
     // Releases as the release tooling lays them out, written with Lunar.Delivery's own code. None is
     // signed: no private key is at hand.
-    internal static class Release
+    public static class Release
     {
         public static Latest Write(string root, string version, IDictionary<string, byte[]> files,
             Action<Manifest> change = null, int chunk = 4)
