@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Lunar.Delivery;
 using Xunit;
 
@@ -88,18 +89,18 @@ namespace Lunar.Launcher.Tests
         }
 
         [Fact]
-        public void OverHttpA404IsFinalAtOnceAndAServerErrorIsRetried()
+        public async Task OverHttpA404IsFinalAtOnceAndAServerErrorIsRetried()
         {
             Release.Put(_s.Dir, Paths.LatestKey, Encoding.ASCII.GetBytes("{}"));
             using (Host host = new Host(_s.Dir))
             {
                 Source src = new Source(host.Url);
-                Assert.Throws<FileNotFoundException>(() => src.Get("missing.json", true, CancellationToken.None, attempts: 3).GetAwaiter().GetResult());
+                await Assert.ThrowsAsync<FileNotFoundException>(() => src.Get("missing.json", true, CancellationToken.None, attempts: 3));
                 Assert.Single(host.Asked);
 
                 int calls = 0;
                 host.Answer = p => Interlocked.Increment(ref calls) == 1 ? 500 : 0;
-                Assert.Equal("{}", Encoding.ASCII.GetString(src.Get("latest.json", true, CancellationToken.None, attempts: 3).GetAwaiter().GetResult()));
+                Assert.Equal("{}", Encoding.ASCII.GetString(await src.Get("latest.json", true, CancellationToken.None, attempts: 3)));
                 Assert.Equal(3, host.Asked.Count);
             }
         }
