@@ -207,10 +207,11 @@ namespace Lunar.Launcher.Tests
         // Ends, by their ids, the processes started from or on a folder: the launcher and the game.
         public static void End(string dir)
         {
+            int self = Process.GetCurrentProcess().Id;
             foreach (string d in Directory.GetDirectories("/proc"))
             {
                 int pid;
-                if (!int.TryParse(Path.GetFileName(d), out pid) || pid == Process.GetCurrentProcess().Id) continue;
+                if (!int.TryParse(Path.GetFileName(d), out pid) || pid == self) continue;
                 try
                 {
                     if (File.ReadAllText(Path.Combine(d, "cmdline")).Contains(dir)) Process.GetProcessById(pid).Kill();

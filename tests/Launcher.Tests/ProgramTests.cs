@@ -65,7 +65,7 @@ namespace Lunar.Launcher.Tests
         {
             Directory.CreateDirectory(Rel);
             Process p = Exe.Start(Exe.Launcher, "--dir=\"" + Dir + "\" --source=\"" + Rel + "\" --scale=1");
-            string log = Path.Combine(Dir, "launcher.log");
+            string log = new Layout(Dir).LogFile;
             Func<int> tries = () => File.ReadAllLines(log).Count(x => x.Contains("Can't reach the download server"));
             Exe.Click("Retry");
             Assert.True(Exe.Until(() => tries() == 2));
@@ -106,7 +106,7 @@ namespace Lunar.Launcher.Tests
                 Assert.True(sw.ElapsedMilliseconds < 5000);
                 done.Set();
             }
-            Assert.Contains("another launcher is running", File.ReadAllText(Path.Combine(Dir, "launcher.log")));
+            Assert.Contains("another launcher is running", File.ReadAllText(new Layout(Dir).LogFile));
         }
     }
 }
