@@ -367,6 +367,7 @@ namespace Lunar.Launcher
         // left unseen. Right ends the wait; a failed start offers a retry on the left.
         async void StartGame()
         {
+            Result = End.Play;
             _starting = true;
             _failed = false;
             _retry = StartGame;

@@ -55,9 +55,24 @@ namespace Lunar.Launcher.Tests
             Assert.Equal(0, Exited(Exe.Start(Exe.Launcher, args + "--no-launch")));
 
             List<string> output = new List<string>();
-            Exe.Start(Exe.Launcher, args + "-- --map moon \"two words\"", output);
+            Process first = Exe.Start(Exe.Launcher, args + "-- --map moon \"two words\"", output);
             string expected = l.GameDir + " | --map | moon | two words";
             Assert.True(Exe.Until(() => { lock (output) return output.Contains(expected); }), string.Join("\n", output));
+            Exe.Click("Close");
+            Assert.Equal(0, Exited(first));
+
+            // A game that closes as it starts the first time, then runs: Retry starts it again, and
+            // Close ends the launcher as after a start that ran.
+            File.Move(l.Game, l.Game + ".real");
+            File.WriteAllText(l.Game, "#!/bin/sh\n[ -e first-run ] || { touch first-run; exit 3; }\nexec mono \"$0.real\" \"$@\"\n");
+            Process.Start("chmod", "+x \"" + l.Game + "\"").WaitForExit();
+            Func<int> starts = () => File.ReadAllLines(l.LogFile).Count(x => x.Contains("starting the game"));
+            int before = starts();
+            Process p = Exe.Start(Exe.Launcher, args);
+            Exe.Click("Retry");
+            Assert.True(Exe.Until(() => starts() == before + 2));
+            Exe.Click("Close");
+            Assert.Equal(0, Exited(p));
         }
 
         [Fact]
