@@ -33,6 +33,8 @@ namespace Lunar.Launcher.Tests
             return i.Layout;
         }
 
+        static int Logged(string log, string text) { return File.ReadAllLines(log).Count(x => x.Contains(text)); }
+
         static int Exited(Process p)
         {
             Assert.True(p.WaitForExit(30000), "the launcher did not exit");
@@ -66,11 +68,10 @@ namespace Lunar.Launcher.Tests
             File.Move(l.Game, l.Game + ".real");
             File.WriteAllText(l.Game, "#!/bin/sh\n[ -e first-run ] || { touch first-run; exit 3; }\nexec mono \"$0.real\" \"$@\"\n");
             Process.Start("chmod", "+x \"" + l.Game + "\"").WaitForExit();
-            Func<int> starts = () => File.ReadAllLines(l.LogFile).Count(x => x.Contains("starting the game"));
-            int before = starts();
+            int before = Logged(l.LogFile, "starting the game");
             Process p = Exe.Start(Exe.Launcher, args);
             Exe.Click("Retry");
-            Assert.True(Exe.Until(() => starts() == before + 2));
+            Assert.True(Exe.Until(() => Logged(l.LogFile, "starting the game") == before + 2));
             Exe.Click("Close");
             Assert.Equal(0, Exited(p));
         }
@@ -81,9 +82,8 @@ namespace Lunar.Launcher.Tests
             Directory.CreateDirectory(Rel);
             Process p = Exe.Start(Exe.Launcher, "--dir=\"" + Dir + "\" --source=\"" + Rel + "\" --scale=1");
             string log = new Layout(Dir).LogFile;
-            Func<int> tries = () => File.ReadAllLines(log).Count(x => x.Contains("Can't reach the download server"));
             Exe.Click("Retry");
-            Assert.True(Exe.Until(() => tries() == 2));
+            Assert.True(Exe.Until(() => Logged(log, "Can't reach the download server") == 2));
             Exe.Click("Close");
             Assert.Equal(1, Exited(p));
         }
