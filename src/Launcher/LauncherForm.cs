@@ -413,38 +413,41 @@ namespace Lunar.Launcher
             }
             _log.Write(string.Format("starting the game ({0:0.0} s to start its process)", sw.Elapsed.TotalSeconds));
 
-            // Checks every 250 ms until the window shows, the process exits, or Close ends
-            // _starting and disposes the form.
-            while (!IsDisposed && _starting)
+            using (game)
             {
-                game.Refresh();
-
-                if (game.HasExited)
+                // Checks every 250 ms until the window shows, the process exits, or Close ends
+                // _starting and disposes the form.
+                while (!IsDisposed && _starting)
                 {
-                    _log.Write(string.Format("the game closed as it started (exit {0}, after {1:0.0} s)",
-                                             game.ExitCode, sw.Elapsed.TotalSeconds));
-                    Failed("Lunar Protocol closed as it started.", StartGame);
-                    return;
-                }
+                    game.Refresh();
 
-                IntPtr window = game.MainWindowHandle;
-                // A handle is not enough on its own; the window must also be visible before the
-                // launcher closes.
-                if (window != IntPtr.Zero && IsWindowVisible(window))
-                {
-                    _log.Write(string.Format("the game's window after {0:0.0} s", sw.Elapsed.TotalSeconds));
-                    _starting = false;
-                    _closing = true;
-                    Close();
-                    return;
-                }
+                    if (game.HasExited)
+                    {
+                        _log.Write(string.Format("the game closed as it started (exit {0}, after {1:0.0} s)",
+                                                 game.ExitCode, sw.Elapsed.TotalSeconds));
+                        Failed("Lunar Protocol closed as it started.", StartGame);
+                        return;
+                    }
 
-                int seconds = (int)sw.Elapsed.TotalSeconds;
-                if (seconds >= 2)
-                {
-                    _detail.Text = seconds + " s" + (updated && seconds >= 8 ? " · a first start after an update takes longer" : "");
+                    IntPtr window = game.MainWindowHandle;
+                    // A handle is not enough on its own; the window must also be visible before the
+                    // launcher closes.
+                    if (window != IntPtr.Zero && IsWindowVisible(window))
+                    {
+                        _log.Write(string.Format("the game's window after {0:0.0} s", sw.Elapsed.TotalSeconds));
+                        _starting = false;
+                        _closing = true;
+                        Close();
+                        return;
+                    }
+
+                    int seconds = (int)sw.Elapsed.TotalSeconds;
+                    if (seconds >= 2)
+                    {
+                        _detail.Text = seconds + " s" + (updated && seconds >= 8 ? " · a first start after an update takes longer" : "");
+                    }
+                    await Task.Delay(250);
                 }
-                await Task.Delay(250);
             }
         }
 
