@@ -35,7 +35,7 @@ namespace Lunar.Launcher {
             });
             // Caps every request at 60 s as well, so a timeout argument above 60 gains nothing.
             c.Timeout = TimeSpan.FromSeconds(60);
-            c.DefaultRequestHeaders.UserAgent.ParseAdd("LunarProtocolLauncher/1.0");
+            c.DefaultRequestHeaders.UserAgent.ParseAdd(Paths.UserAgent);
             return c;
         }
 
@@ -43,11 +43,11 @@ namespace Lunar.Launcher {
 
         public async Task<byte[]> Get(string relative, bool fresh, CancellationToken ct,
             int attempts = 5, int timeout = 60) {
-            // Local reads are tried once. "windows/".TrimEnd('/') is "windows", and '/' in
+            // Local reads are tried once. Paths.Prefix.TrimEnd('/') is "windows", and '/' in
             // relative becomes the local separator.
-            if (_local) return File.ReadAllBytes(Path.Combine(_root, "windows/".TrimEnd('/'), relative.Replace('/', Path.DirectorySeparatorChar)));
+            if (_local) return File.ReadAllBytes(Path.Combine(_root, Paths.Prefix.TrimEnd('/'), relative.Replace('/', Path.DirectorySeparatorChar)));
 
-            string url = _root + "/windows/" + relative;
+            string url = _root + "/" + Paths.Prefix + relative;
             for (int attempt = 1; ; attempt++) {
                 try {
                     using (CancellationTokenSource limit = CancellationTokenSource.CreateLinkedTokenSource(ct))

@@ -253,7 +253,7 @@ namespace Lunar.Launcher
                 || (single && !Same(manifest.Sha256, latest.GameSha256))
                 || files.Any(f => !PlainName(f.Path) || f.Chunks == null
                     || f.Chunks.Sum(c => (long)c.Length) != f.Size)
-                || !files.Any(f => Same(f.Path, "LunarProtocolGame.exe")))
+                || !files.Any(f => Same(f.Path, Layout.GameName)))
                 throw new LauncherException("The release's manifest does not match it. Retry in a minute.");
 
             // ---- what's already on this computer: the installed files, then unassembled
